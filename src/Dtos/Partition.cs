@@ -1,0 +1,30 @@
+using Confluent.Kafka;
+
+namespace Weltetor.Wildcat.Kafka.Dtos
+{
+    internal class Partition : IPartition
+    {
+        /// <summary>
+        /// Replicas and InSyncReplicas hold the same arrays as the metadata, not copies; a missing
+        /// error stays null.
+        /// </summary>
+        internal Partition(PartitionMetadata partition)
+        {
+            PartitionId = partition.PartitionId;
+            Leader = partition.Leader;
+            Replicas = partition.Replicas;
+            InSyncReplicas = partition.InSyncReplicas;
+            Error = partition.Error == null ? null : new Error(partition.Error);
+        }
+
+        public int PartitionId { get; }
+
+        public int Leader { get; }
+
+        public int[] Replicas { get; }
+
+        public int[] InSyncReplicas { get; }
+
+        public IError Error { get; }
+    }
+}
