@@ -3,6 +3,7 @@ using Weltetor.Wildcat.Domain.Abstractions.MessageQueue;
 using Weltetor.Wildcat.Kafka.Dtos;
 using Confluent.Kafka;
 using Serilog;
+using TopicPartitionOffset = Confluent.Kafka.TopicPartitionOffset;
 
 namespace Weltetor.Wildcat.Kafka.Clients;
 

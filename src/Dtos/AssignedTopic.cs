@@ -10,7 +10,7 @@ namespace Weltetor.Wildcat.Kafka.Dtos
         /// Keeps only the numeric partition ids, copied into a list when the topic is built, so
         /// later changes to the source sequence are not seen.
         /// </summary>
-        internal AssignedTopic(string name, IEnumerable<Partition> partitions)
+        internal AssignedTopic(string name, IEnumerable<Confluent.Kafka.Partition> partitions)
         {
             Name = name;
             Partitions = partitions.Select(i => i.Value).ToList();
