@@ -13,7 +13,7 @@ namespace Weltetor.Wildcat.Kafka.Dtos
         {
             Group = data.Group;
             Broker = new Broker(data.Broker);
-            Error = data.Error == null ? null : new Error(data.Error);
+            Error = data.Error is not { IsError: true } ? null : new Error(data.Error);
             State = data.State;
             ProtocolType = data.ProtocolType;
             Protocol = data.Protocol;

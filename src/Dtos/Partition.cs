@@ -5,8 +5,8 @@ namespace Weltetor.Wildcat.Kafka.Dtos
     internal class Partition : IPartition
     {
         /// <summary>
-        /// Replicas and InSyncReplicas hold the same arrays as the metadata, not copies; a missing
-        /// error stays null.
+        /// Replicas and InSyncReplicas hold the same arrays as the metadata, not copies; without an
+        /// error, Error stays null.
         /// </summary>
         internal Partition(PartitionMetadata partition)
         {
@@ -14,7 +14,7 @@ namespace Weltetor.Wildcat.Kafka.Dtos
             Leader = partition.Leader;
             Replicas = partition.Replicas;
             InSyncReplicas = partition.InSyncReplicas;
-            Error = partition.Error == null ? null : new Error(partition.Error);
+            Error = partition.Error is not { IsError: true } ? null : new Error(partition.Error);
         }
 
         public int PartitionId { get; }
