@@ -15,7 +15,8 @@ public sealed partial class InMemoryBroker : IDisposable
     // ApiKey and the one version served of it.
     private static readonly (short Key, short Version)[] ApiVersionsServed =
     {
-        (3, 1), (18, 0), (19, 4), (20, 0), (32, 0), (33, 0), (37, 0)
+        (0, 3), (1, 5), (2, 1), (3, 1), (8, 2), (9, 1), (10, 0), (11, 1), (12, 0), (13, 0), (14, 0), (15, 0),
+        (16, 0), (18, 0), (19, 4), (20, 0), (32, 0), (33, 0), (37, 0)
     };
 
     private readonly TcpListener _listener;
@@ -35,6 +36,7 @@ public sealed partial class InMemoryBroker : IDisposable
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _ = AcceptLoop();
+        _ = ExpireLoop();
     }
 
     public string Host => "127.0.0.1";
@@ -80,6 +82,7 @@ public sealed partial class InMemoryBroker : IDisposable
         try
         {
             var stream = client.GetStream();
+            var host = "/" + ((IPEndPoint)client.Client.RemoteEndPoint!).Address;
             var size = new byte[4];
             while (true)
             {
@@ -95,7 +98,7 @@ public sealed partial class InMemoryBroker : IDisposable
                 var correlationId = reader.Int32();
                 var clientId = reader.NullableString() ?? "";
 
-                var body = await Handle(apiKey, version, clientId, reader);
+                var body = await Handle(apiKey, version, clientId, host, reader);
                 if (body == null) continue;
 
                 var response = new byte[8 + body.Length];
@@ -123,21 +126,38 @@ public sealed partial class InMemoryBroker : IDisposable
     /// <summary>
     /// The response body, or null where none is sent.
     /// </summary>
-    private Task<byte[]?> Handle(short apiKey, short version, string clientId, Reader reader)
+    private async Task<byte[]?> Handle(short apiKey, short version, string clientId, string host, Reader reader)
     {
         var served = ApiVersionsServed.Any(i => i.Key == apiKey && i.Version == version) || apiKey == 18;
         if (!served) throw new NotSupportedException($"ApiKey {apiKey} v{version} is not served");
 
-        return Task.FromResult<byte[]?>(apiKey switch
+        return apiKey switch
         {
+            0 => Produce(reader),
+            1 => await Fetch(reader),
+            2 => ListOffsets(reader),
             3 => Metadata(reader),
+            8 => OffsetCommit(reader),
+            9 => OffsetFetch(reader),
+            10 => new Writer().Int16(0).Int32(NodeId).String(Host).Int32(Port).ToArray(),
+            11 => await JoinGroup(reader, clientId, host),
+            12 => Heartbeat(reader),
+            13 => LeaveGroup(reader),
+            14 => await SyncGroup(reader),
+            15 => DescribeGroups(reader),
+            16 => new Writer().Int16(0).Array(Locked(() => _groups.Values.ToList()), (w, g) => w.String(g.Id).String(g.ProtocolType)).ToArray(),
             18 => ApiVersions(version),
             19 => CreateTopics(reader),
             20 => DeleteTopics(reader),
             32 => DescribeConfigs(reader),
             33 => AlterConfigs(reader),
             _ => CreatePartitions(reader)
-        });
+        };
+    }
+
+    private T Locked<T>(Func<T> read)
+    {
+        lock (_lock) return read();
     }
 
     /// <summary>
@@ -166,7 +186,7 @@ public sealed partial class InMemoryBroker : IDisposable
                   .Int32(NodeId)
                   .Array(names ?? _topics.Keys.ToList(), (w, name) =>
                    {
-                       var partitions = _topics.TryGetValue(name, out var topic) ? Enumerable.Range(0, topic.Partitions).ToList() : new List<int>();
+                       var partitions = _topics.TryGetValue(name, out var topic) ? Enumerable.Range(0, topic.Logs.Count).ToList() : new List<int>();
                        w.Int16((short)(topic == null ? 3 : 0)).String(name).Bool(false)
                         .Array(partitions, (pw, p) => pw.Int16(0).Int32(p).Int32(NodeId)
                                                         .Array(node, (nw, id) => nw.Int32(id))
@@ -208,11 +228,19 @@ public sealed partial class InMemoryBroker : IDisposable
         return new Writer().Int32(0).Array(results, (w, i) => w.String(i.Name).Int16(i.Error).String(i.Message)).ToArray();
     }
 
+    /// <summary>
+    /// Drops the topics' committed offsets too, so a topic created again starts afresh.
+    /// </summary>
     private byte[] DeleteTopics(Reader reader)
     {
         var names = reader.Array(r => r.String())!;
         lock (_lock)
         {
+            foreach (var offsets in _groups.Values.Select(g => g.Offsets))
+            {
+                foreach (var key in offsets.Keys.Where(k => names.Contains(k.Topic)).ToList()) offsets.Remove(key);
+            }
+
             return new Writer().Array(names, (w, name) => w.String(name).Int16((short)(_topics.Remove(name) ? 0 : 3))).ToArray();
         }
     }
@@ -270,11 +298,11 @@ public sealed partial class InMemoryBroker : IDisposable
             {
                 _topics.TryGetValue(request.Name, out var topic);
                 if (topic == null) w.String(request.Name).Int16(3).String($"Topic '{request.Name}' does not exist.");
-                else if (request.Count <= topic.Partitions)
-                    w.String(request.Name).Int16(37).String($"Topic currently has {topic.Partitions} partitions, which is higher than or equal to the requested {request.Count}.");
+                else if (request.Count <= topic.Logs.Count)
+                    w.String(request.Name).Int16(37).String($"Topic currently has {topic.Logs.Count} partitions, which is higher than or equal to the requested {request.Count}.");
                 else
                 {
-                    if (!validateOnly) topic.Partitions = request.Count;
+                    if (!validateOnly) topic.Logs.AddRange(Enumerable.Range(0, request.Count - topic.Logs.Count).Select(_ => new PartitionLog()));
                     w.String(request.Name).Int16(0).String(null);
                 }
             }).ToArray();
@@ -283,7 +311,7 @@ public sealed partial class InMemoryBroker : IDisposable
 
     private sealed class TopicState(int partitions, Dictionary<string, string?> configs)
     {
-        public int Partitions { get; set; } = partitions;
+        public List<PartitionLog> Logs { get; } = Enumerable.Range(0, partitions).Select(_ => new PartitionLog()).ToList();
 
         public Dictionary<string, string?> Configs { get; set; } = configs;
     }
