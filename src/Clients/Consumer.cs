@@ -315,7 +315,12 @@ public class Consumer : Client
             newTopics.Add(t);
         }
 
-        Subscribe(newTopics);
+        // The client refuses an empty subscription; with no topics left, staying unsubscribed is the
+        // result.
+        if (newTopics.Count > 0)
+        {
+            Subscribe(newTopics);
+        }
     }
 
     public virtual void Unsubscribe()

@@ -104,7 +104,10 @@ public class ConsumerTests : BrokerTest
 
         consumer.Unsubscribe("ORDERS");
         Assert.Equal(new[] { "audit" }, consumer.SubscribedTopics);
+        consumer.Unsubscribe("audit");
+        Assert.Empty(consumer.SubscribedTopics);
 
+        consumer.Subscribe("orders");
         consumer.Unsubscribe();
         Assert.Empty(consumer.SubscribedTopics);
     }
