@@ -136,6 +136,14 @@ public sealed partial class InMemoryBroker
         }
     }
 
+    private byte[] ListGroups()
+    {
+        lock (_lock)
+        {
+            return new Writer().Int16(0).Array(_groups.Values, (w, g) => w.String(g.Id).String(g.ProtocolType)).ToArray();
+        }
+    }
+
     /// <summary>
     /// An unknown group is reported as Dead.
     /// </summary>

@@ -145,7 +145,7 @@ public sealed partial class InMemoryBroker : IDisposable
             13 => LeaveGroup(reader),
             14 => await SyncGroup(reader),
             15 => DescribeGroups(reader),
-            16 => new Writer().Int16(0).Array(Locked(() => _groups.Values.ToList()), (w, g) => w.String(g.Id).String(g.ProtocolType)).ToArray(),
+            16 => ListGroups(),
             18 => ApiVersions(version),
             19 => CreateTopics(reader),
             20 => DeleteTopics(reader),
@@ -155,10 +155,6 @@ public sealed partial class InMemoryBroker : IDisposable
         };
     }
 
-    private T Locked<T>(Func<T> read)
-    {
-        lock (_lock) return read();
-    }
 
     /// <summary>
     /// Only v0 is served: a later version gets UNSUPPORTED_VERSION and the client asks again with v0.
