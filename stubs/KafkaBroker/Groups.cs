@@ -84,9 +84,9 @@ public sealed partial class InMemoryBroker
         var memberId = reader.String();
         lock (_lock)
         {
-            var group = GetGroup(groupId);
-            var member = group.Members.Find(m => m.Id == memberId);
-            if (member != null) Remove(group, member);
+            _groups.TryGetValue(groupId, out var group);
+            var member = group?.Members.Find(m => m.Id == memberId);
+            if (member != null) Remove(group!, member);
             return new Writer().Int16((short)(member == null ? 25 : 0)).ToArray();
         }
     }
