@@ -216,14 +216,14 @@ public class Consumer : Client
 
     public virtual void SetAssignment(IEnumerable<ITopicPartitionOffset>? topicPartitionOffsets)
     {
-        // The old assignment is always dropped first, so an empty input leaves the consumer with
-        // no partitions assigned.
+        // The old assignment is always dropped first, so an empty or null input leaves the
+        // consumer with no partitions assigned.
         _consumer.Unassign();
 
         var topicPartitionOffset = new List<TopicPartitionOffset>();
 
         foreach (var offset in
-                 topicPartitionOffsets.DistinctBy(i => i.Topic.ToLowerInvariant() + "_" + i.Partition))
+                 (topicPartitionOffsets ?? Enumerable.Empty<ITopicPartitionOffset>()).DistinctBy(i => i.Topic.ToLowerInvariant() + "_" + i.Partition))
         {
             var topicPartition = new TopicPartition(offset.Topic, offset.Partition);
 

@@ -88,8 +88,8 @@ public class Producer : Client
 
         _disposed = true;
 
-        // Cancelling ends the worker's read loop. The worker then drains queued batches and
-        // completes the writer.
+        // Cancelling ends the worker's read loop. The worker then completes the writer and
+        // drains queued batches.
         _cancellationTokenSource.Cancel();
 
         // Completion finishes only after the writer completes and every item is read, so this
@@ -136,6 +136,9 @@ public class Producer : Client
                     if (cancellationToken.IsCancellationRequested)
                     {
                         Logger.Information("Producer worker shutting down");
+                        // Completing the writer first makes a write that races Dispose fail
+                        // instead of landing after the drain, where nothing would read it.
+                        _channel.Writer.Complete();
                         //waiting for closing.
                         while (_channel.Reader.CanCount && _channel.Reader.Count > 0)
                         {
@@ -155,7 +158,6 @@ public class Producer : Client
             }
         }
 
-        _channel.Writer.Complete();
         _gaugeInQueue?.Set(0);
         Logger.Information("Producer worker shutdown");
     }
@@ -202,10 +204,9 @@ public class Producer : Client
     {
         try
         {
-            // Encoding.ASCII turns non-ASCII key characters into '?'.
             var message = new Message<byte[], byte[]>
             {
-                Key = Encoding.ASCII.GetBytes(payload.Key),
+                Key = Encoding.UTF8.GetBytes(payload.Key),
                 Value = Encoding.UTF8.GetBytes(payload.Value.ToString())
             };
 

@@ -123,9 +123,9 @@ namespace Weltetor.Wildcat.Kafka.Clients.Data
                 }
             }
             
-            // The message key holds the envelope id; a key that is not a Guid leaves Id as
-            // Guid.Empty.
-            if (Guid.TryParse(System.Text.Encoding.ASCII.GetString(message.Message.Key), out var id))
+            // The message key holds the envelope id; a missing key or one that is not a Guid leaves
+            // Id as Guid.Empty.
+            if (message.Message?.Key != null && Guid.TryParse(System.Text.Encoding.ASCII.GetString(message.Message.Key), out var id))
             {
                 Id = id;
             }

@@ -5,7 +5,7 @@ using System.Text;
 namespace Weltetor.Wildcat.Domain.Abstractions.MessageQueue;
 
 /// <summary>
-/// One message: an ASCII key, a UTF-8 value and string headers, with where it came from or goes to
+/// One message: a UTF-8 key, a UTF-8 value and string headers, with where it came from or goes to
 /// in Metadata.
 /// </summary>
 public class MessagePayload
@@ -17,7 +17,7 @@ public class MessagePayload
     public MessagePayload(string topic, byte[]? key, byte[]? value, IDictionary<string, string> headers,
         int partition, Guid consumerSessionId, object? metadata)
     {
-        Key = key == null ? null : Encoding.ASCII.GetString(key);
+        Key = key == null ? null : Encoding.UTF8.GetString(key);
         Value = value == null ? null : Encoding.UTF8.GetString(value);
         Headers = headers;
         Metadata = new MessagePayloadMeta(topic, partition, consumerSessionId, metadata);
