@@ -99,8 +99,10 @@ public class Consumer : Client
                                       consume.Topic,
                                       consume.Message.Key,
                                       consume.Message.Value,
-                                      consume.Message.Headers
-                                             .ToDictionary(i => i.Key, i => Encoding.UTF8.GetString(i.GetValueBytes())),
+                                      // A repeated header key, such as a forwarded ProducerId,
+                                      // keeps its last value.
+                                      consume.Message.Headers.GroupBy(i => i.Key)
+                                             .ToDictionary(i => i.Key, i => Encoding.UTF8.GetString(i.Last().GetValueBytes())),
                                       consume.Partition,
                                       ConsumerSessionId,
                                       consume))

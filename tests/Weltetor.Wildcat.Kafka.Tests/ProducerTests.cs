@@ -1,3 +1,5 @@
+using System.Text;
+using Weltetor.Wildcat.Domain.Abstractions.MessageQueue;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics;
 using Weltetor.Wildcat.Domain.Abstractions.Metrics.Gauges;
 using Weltetor.Wildcat.Kafka.Clients;
@@ -22,12 +24,21 @@ public class ProducerTests : BrokerTest
 
         using var consumer = new Consumer(Settings(), Serilog.Core.Logger.None);
         consumer.SetAssignment(new[] { new Dtos.TopicPartitionOffset("orders", 0, 0, SpecialOffset.Beginning) });
+        var payload = default(MessagePayload);
         foreach (var (key, value) in new[] { ("k1", "a"), ("k2", "b"), ("k3", "c") })
         {
-            var payload = await Next(consumer);
+            payload = await Next(consumer);
             Assert.Equal((key, value, "test"), (payload.Key, payload.Value, payload.Headers["source"]));
             Assert.True(Guid.TryParse(payload.Headers["ProducerId"], out _));
         }
+
+        // Sent on with its headers, a payload carries two ProducerId headers; the reader keeps the last.
+        using var forwarder = new Producer(Settings(), Serilog.Core.Logger.None, Guid.NewGuid(), null);
+        var forwarded = new MessagePayload("orders", Encoding.UTF8.GetBytes(payload!.Key!), Encoding.UTF8.GetBytes(payload.Value!), payload.Headers, 0, Guid.Empty, null);
+        var sent = await forwarder.EnqueueBatch(new MessageQueueQueue(new[] { forwarded }), CancellationToken.None);
+        await sent.WaitForCompletion(CancellationToken.None);
+        var received = await Next(consumer);
+        Assert.Equal(forwarder.ProducerId.ToString(), received.Headers["ProducerId"]);
     }
 
     [Fact]

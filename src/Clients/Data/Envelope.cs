@@ -58,9 +58,9 @@ namespace Weltetor.Wildcat.Kafka.Clients.Data
             {
                 foreach (var hdr in message.Message?.Headers)
                 {
-                    // Header bytes are read as ASCII, so non-ASCII characters in a header value
-                    // come back as '?'. A repeated key throws from Dictionary.Add.
-                    Headers.Add(hdr.Key, System.Text.Encoding.ASCII.GetString(hdr.GetValueBytes()));
+                    // Header bytes are read as UTF-8, as the producer writes them. A repeated key
+                    // keeps its last value.
+                    Headers[hdr.Key] = System.Text.Encoding.UTF8.GetString(hdr.GetValueBytes());
                 }
             }
 
