@@ -35,8 +35,7 @@ public class ProducerTests : BrokerTest
         // Sent on with its headers, a payload carries two ProducerId headers; the reader keeps the last.
         using var forwarder = new Producer(Settings(), Serilog.Core.Logger.None, Guid.NewGuid(), null);
         var forwarded = new MessagePayload("orders", Encoding.UTF8.GetBytes(payload!.Key!), Encoding.UTF8.GetBytes(payload.Value!), payload.Headers, 0, Guid.Empty, null);
-        var sent = await forwarder.EnqueueBatch(new MessageQueueQueue(new[] { forwarded }), CancellationToken.None);
-        await sent.WaitForCompletion(CancellationToken.None);
+        await forwarder.EnqueueBatch(new MessageQueueQueue(new[] { forwarded }), CancellationToken.None);
         var received = await Next(consumer);
         Assert.Equal(forwarder.ProducerId.ToString(), received.Headers["ProducerId"]);
     }
