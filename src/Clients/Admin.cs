@@ -142,7 +142,7 @@ namespace Weltetor.Wildcat.Kafka.Clients
                 return null;
             }
 
-            return await Task.FromResult(results.ToList().Select(i => new GroupData(i)).ToList());
+            return await Task.FromResult(results.Select(i => new GroupData(i)).ToList());
         }
 
         /// <summary>

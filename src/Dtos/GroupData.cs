@@ -1,7 +1,5 @@
 using Confluent.Kafka;
 
-using KGroupData = Confluent.Kafka.GroupInfo;
-
 namespace Weltetor.Wildcat.Kafka.Dtos
 {
     internal class GroupData : IGroupData
@@ -9,7 +7,7 @@ namespace Weltetor.Wildcat.Kafka.Dtos
         /// <summary>
         /// Converts one consumer-group listing; Error stays null when the listing has no error.
         /// </summary>
-        internal GroupData(KGroupData data)
+        internal GroupData(GroupInfo data)
         {
             Group = data.Group;
             Broker = new Broker(data.Broker);

@@ -157,11 +157,11 @@ namespace Weltetor.Wildcat.Kafka.Clients.Data
             }
             else OriginalTime =DateTime.UtcNow;
             Topic = message.Topic;
-            Partition = (int) message.Partition;
+            Partition = message.Partition;
             // Counts this delivery: a Tries header of 2 gives Tries 3, and a missing one gives 1.
             this.Tries++;
             Timestamp = message.Message.Timestamp.UtcDateTime;
-            Offset = (long) message.Offset;
+            Offset = message.Offset;
             ConsumeResult = message;
             // The value is kept as raw UTF-8 JSON and only deserialized when GetData is called, so
             // a bad payload fails there, not here.
